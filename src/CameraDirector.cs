@@ -40,7 +40,7 @@ internal static class CameraDirector {
         Character watchedCharacter = MainCameraMovement.specCharacter;
         // Any failed precondition hands the camera back and restores the lens, so leaving spectate
         // never leaves the last automatic pose or FOV behind.
-        if (plugin.LookMode == SpectatorLookMode.Normal || !Plugin.SpectatorControlsAllowed() ||
+        if (plugin.LookMode == SpectatorLookMode.Off || !Plugin.SpectatorControlsAllowed() ||
             local == null || !local.data.dead || watchedCharacter == null || watchedCharacter == local ||
             watchedCharacter.data == null) {
             ResetRotation();
@@ -238,7 +238,7 @@ internal static class CameraDirector {
                 anchor = liveHead;
             }
 
-            CameraMath.Basis(Rig.Direction, out _, out Vector3 right);
+            CameraMath.Basis(Rig.Direction, out Vector3 right, out _);
             // Half a unit to the right plus the configured height gives an over-the-shoulder
             // offset.
             Vector3 local2 = right * 0.5f + Vector3.up * plugin.CameraVerticalOffset.Value;

@@ -280,7 +280,7 @@ internal sealed class CameraRig
         // than its full bounds.
         anchorOnly[0] = new FramePoint(anchor.Position,
             anchor.Radius * AnchorCore);
-        if (FrameGeometry.Contains(anchorOnly, Position, Direction, FieldOfView, aspect))
+        if (FrameGeometry.Contains(anchorOnly, Position, Direction, FieldOfView, aspect, 0f))
             return;
         Vector3 direction;
         if (FrameGeometry.ConstrainDirection(anchorOnly, Position, Direction,
