@@ -124,9 +124,10 @@ namespace BepInEx.Configuration
             foreach (string text in File.ReadAllLines(ConfigFilePath))
             {
                 string line = text.Trim();
-                if (line.Length == 0 || line.StartsWith('#')) continue;
+                int split = line.IndexOf('=');
+                if (line.StartsWith('#')) continue;
                 if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1];
-                else if (line.IndexOf('=') is int split && split > 0)
+                else if (split > 0)
                     unbound[new ConfigDefinition(section, line[..split].Trim())] = line[(split + 1)..].Trim();
             }
         }

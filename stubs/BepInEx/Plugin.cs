@@ -15,20 +15,18 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName)
+        {
+        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -52,11 +50,11 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
 
-        public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
-        public void LogWarning(object data) => Console.WriteLine("[Warning:" + SourceName + "] " + data);
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + sourceName + "] " + data);
+        public void LogWarning(object data) => Console.WriteLine("[Warning:" + sourceName + "] " + data);
     }
 }

@@ -23,7 +23,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) => Labels.Add(text);
 
-        public static void DrawTexture(Rect position, Texture image)
+        public static void DrawTexture(Rect position, Texture2D image)
         {
         }
     }
@@ -58,11 +58,7 @@ namespace UnityEngine
         public GUIStyleState normal { get; } = new GUIStyleState();
     }
 
-    public class Texture
-    {
-    }
-
-    public sealed class Texture2D : Texture
+    public sealed class Texture2D
     {
         public static Texture2D whiteTexture { get; } = new Texture2D();
     }

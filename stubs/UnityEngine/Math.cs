@@ -210,19 +210,5 @@ namespace UnityEngine
         public static Color red => new Color(1f, 0f, 0f);
     }
 
-    public struct Rect
-    {
-        public float x;
-        public float y;
-        public float width;
-        public float height;
-
-        public Rect(float x, float y, float width, float height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
-    }
+    public readonly record struct Rect(float x, float y, float width, float height);
 }

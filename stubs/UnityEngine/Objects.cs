@@ -8,8 +8,7 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideAndDontSave = 61
+        HideAndDontSave
     }
 
     public enum FindObjectsSortMode
