@@ -60,12 +60,12 @@ public class JobTests
         Plugin plugin = host.Load();
         host.Run(0.1f);
 
-        File.WriteAllText(host.ConfigPath, host.ConfigText.Replace("PlayerPitchDegrees = 15", "PlayerPitchDegrees = 20"));
+        File.WriteAllText(host.ConfigPath, host.ConfigText.Replace("PlayerPitchDegrees = 15", "PlayerPitchDegrees = 20.5"));
         host.Run(0.4f);
         Assert.Equal(15f, plugin.PlayerPitchDegrees.Value);
         host.Run(0.5f);
 
-        Assert.Equal(20f, plugin.PlayerPitchDegrees.Value);
+        Assert.Equal(20.5f, plugin.PlayerPitchDegrees.Value);
         Assert.Contains("Auto camera config: UPDATED", host.Overlay);
         Assert.Contains("Configuration updated from disk.", host.Log);
     }

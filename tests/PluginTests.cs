@@ -59,7 +59,7 @@ public class PluginTests
         host.Run(0.1f);
         string good = host.ConfigText.Replace("PlayerPitchDegrees = 15", "PlayerPitchDegrees = 20");
 
-        File.WriteAllText(host.ConfigPath, good.Replace("InstantRotation = false", "InstantRotation = maybe"));
+        File.WriteAllText(host.ConfigPath, good.Replace("InstantRotation = false", "InstantRotation = perhaps"));
         host.Run(2f);
         Assert.Single(host.Log.Split('\n'), line => line.Contains("Live config reload: Invalid setting [General] InstantRotation"));
         Assert.Equal(15f, plugin.PlayerPitchDegrees.Value);
