@@ -28,7 +28,8 @@ public class MainCameraMovement : MonoBehaviour
         Character local = Character.localCharacter;
         IsSpectating = local != null && local.data.fullyPassedOut;
         if (!IsSpectating) return;
-        if (specCharacter == null) specCharacter = Spectatable().Find(_ => true);
+        List<Character> players = Spectatable();
+        if (specCharacter == null && players.Count > 0) specCharacter = players[0];
         Spectate(useGhost: local.data.dead);
     }
 
