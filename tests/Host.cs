@@ -57,6 +57,14 @@ internal sealed class Host : IDisposable
         return manager.AddComponent<Plugin>();
     }
 
+    /// <summary>Loads the plug-in and runs 0.1 s, so the game is spectating before keys are pressed.</summary>
+    internal Plugin Start()
+    {
+        Plugin plugin = Load();
+        Run(0.1f);
+        return plugin;
+    }
+
     internal void Unload()
     {
         Object.Destroy(manager);

@@ -57,8 +57,7 @@ public class JobTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
 
         File.WriteAllText(host.ConfigPath, host.ConfigText.Replace("PlayerPitchDegrees = 15", "PlayerPitchDegrees = 20.5"));
         host.Run(0.4f);
@@ -75,8 +74,7 @@ public class JobTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
 
         host.Press(KeyCode.Equals);
         Assert.Equal(17.5f, plugin.PlayerPitchDegrees.Value);
@@ -94,8 +92,7 @@ public class JobTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
 
         host.Press(KeyCode.S);
         Assert.Equal("Cinematic camera: ON", host.Overlay);
@@ -221,8 +218,7 @@ public class JobTests
         using Host host = new Host();
         Character ada = host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
         Character bram = host.AddCharacter("Bram", new Vector3(5f, 0f, 10f));
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
         host.Press(KeyCode.A);
         host.Run(0.5f);
         Assert.Equal(ada, MainCameraMovement.specCharacter);
@@ -263,8 +259,7 @@ public class JobTests
         Character bram = host.AddCharacter("Bram", new Vector3(3f, 0f, 10f));
         CharacterVoiceHandler loud = ada.refs.voice = ada.gameObject.AddComponent<CharacterVoiceHandler>();
         CharacterVoiceHandler quiet = bram.refs.voice = bram.gameObject.AddComponent<CharacterVoiceHandler>();
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
         host.Press(KeyCode.F);
 
         host.Run(0.5f, () =>
@@ -286,8 +281,7 @@ public class JobTests
         using Host host = new Host();
         host.Add("Game", Vector3.zero).AddComponent<GameHandler>();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
         host.Press(KeyCode.F);
         host.Run(0.2f);
         Assert.InRange(host.Camera.fieldOfView, 60.5f, 69.5f);

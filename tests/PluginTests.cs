@@ -55,8 +55,7 @@ public class PluginTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
         string good = host.ConfigText.Replace("PlayerPitchDegrees = 15", "PlayerPitchDegrees = 20");
 
         File.WriteAllText(host.ConfigPath, good.Replace("InstantRotation = false", "InstantRotation = perhaps"));
@@ -107,8 +106,7 @@ public class PluginTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
         GUIManager gui = host.Add("GUI", Vector3.zero).AddComponent<GUIManager>();
 
         gui.windowBlockingInput = true;
@@ -128,8 +126,7 @@ public class PluginTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
 
         Input.Press(KeyCode.A);
         host.Press(KeyCode.F);
@@ -147,8 +144,7 @@ public class PluginTests
     {
         using Host host = new Host();
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        Plugin plugin = host.Load();
-        host.Run(0.1f);
+        Plugin plugin = host.Start();
         host.Press(KeyCode.F);
 
         plugin.EventLookEnabled.Value = false;
@@ -165,8 +161,7 @@ public class PluginTests
         host.Local.data.dead = false;
         host.Local.data.canBeSpectated = true;
         host.AddCharacter("Ada", new Vector3(0f, 0f, 10f));
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
 
         host.Movement.SwapSpecPlayerRight();
         Assert.Equal(host.Local, MainCameraMovement.specCharacter);
@@ -196,8 +191,7 @@ public class PluginTests
         host.Add("Spider", new Vector3(0f, 3f, 12f)).AddComponent<Spider>().spiderState = Spider.SpiderState.Aggro;
         host.Add("Tornado", new Vector3(3f, 0f, 13f)).AddComponent<Tornado>().target = ada.transform;
         ada.data.carrierCondor = host.Add("Condor", new Vector3(0f, 4f, 10f)).AddComponent<Condor>();
-        host.Load();
-        host.Run(0.1f);
+        host.Start();
         host.Press(KeyCode.F);
         host.Run(1.5f);
 
