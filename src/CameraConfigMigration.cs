@@ -52,7 +52,7 @@ namespace AutoCameraSpectator
             else if (hadRotation && rotationSpeed > 0f) SetIfMissing(config, values, "General", "RotationResponseSeconds", 2.302585f / rotationSpeed);
 
             if (TryNumber(values, "SmoothRotationSpringSeconds", out float cinematicSeconds))
-                SetIfMissing(config, values, "Cinematic", "RotationResponseSeconds", cinematicSeconds);
+                SetIfMissing(config, values, "Cinematic", "RotationResponseSeconds", 2.302585f * cinematicSeconds);
             if (TryNumber(values, "SmoothRotationMaxSpeedDegrees", out float cinematicSpeed))
                 SetIfMissing(config, values, "Cinematic", "MaxSpeedDegrees", cinematicSpeed);
 

@@ -39,12 +39,13 @@ public class JobTests
     [Fact]
     public void LegacySettingsAreConvertedBackedUpOnceAndDropped()
     {
-        const string legacy = "[General]\nPositionSmoothing = 5\nRotationSpringSeconds = 0.1\nSmoothRotationMaxSpeedDegrees = 60\n";
+        const string legacy = "[General]\nPositionSmoothing = 5\nRotationSpringSeconds = 0.1\nSmoothRotationSpringSeconds = 0.2\nSmoothRotationMaxSpeedDegrees = 60\n";
         using Host host = new Host(legacy);
         Plugin plugin = host.Load();
 
         Assert.Equal(0.4605f, plugin.PositionResponseSeconds.Value, 3);
         Assert.Equal(0.2303f, plugin.RotationResponseSeconds.Value, 3);
+        Assert.Equal(0.4605f, plugin.CinematicRotationResponseSeconds.Value, 3);
         Assert.Equal(60f, plugin.CinematicMaxSpeedDegrees.Value);
         Assert.Equal(legacy, File.ReadAllText(host.ConfigPath + ".pre-1.1.0.bak"));
         Assert.DoesNotContain("PositionSmoothing", host.ConfigText);
