@@ -43,6 +43,7 @@ internal sealed class FallShot
         {
             Active = false;
             released = true;
+            fallingFor = 0f;
         }
         return false;
     }

@@ -211,6 +211,7 @@ public class CameraTests
         far.Update(true, 5f, 45f, 0.3f, out _);
         far.Update(true, 50f, 45f, Host.Frame, out released);
         Assert.True(released);
+        Assert.False(far.Update(true, 50f, 45f, Host.Frame, out _));
     }
 
     [Fact]
