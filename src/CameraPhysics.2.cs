@@ -83,9 +83,9 @@ internal sealed class CameraPhysics : ICameraWorld
 
     internal bool HasLineOfSight(Vector3 origin, Vector3 target, Component targetComponent = null)
     {
-        // Anchor probes start just above floors.  Do not fail a valid line of sight
-        // merely because that tiny start volume touches the terrain's top surface.
-        if (!IsClear(origin, 0.01f)) return false;
+        // Anchor probes start just above floors.  A point test, not a start volume, so a valid
+        // line of sight does not fail merely because the probe touches the terrain's top surface.
+        if (!IsClear(origin, 0f)) return false;
         return HasClearRay(origin, target, targetComponent);
     }
 
