@@ -241,8 +241,8 @@ internal static class CameraDirector {
             CameraMath.Basis(Rig.Direction, out Vector3 right, out _);
             // Half a unit to the right plus the configured height gives an over-the-shoulder
             // offset.
-            Vector3 local2 = right * 0.5f + Vector3.up * plugin.CameraVerticalOffset.Value;
-            Rig.MovePlayer(anchor, local2, zoom, plugin.PositionResponseSeconds.Value,
+            Vector3 shoulderOffset = right * 0.5f + Vector3.up * plugin.CameraVerticalOffset.Value;
+            Rig.MovePlayer(anchor, shoulderOffset, zoom, plugin.PositionResponseSeconds.Value,
                 plugin.InstantPosition.Value && !manual, unscaledDelta);
             ApplyObstacles(watchedCharacter, previous, plugin, unscaledDelta, radius);
             Rig.RestoreLens(baseFov, unscaledDelta);
