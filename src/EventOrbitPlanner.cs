@@ -48,7 +48,7 @@ internal sealed class EventOrbitPlanner
         if (now - blockedSince < 0.6f) return plannedYaw;
 
         float best = plannedYaw;
-        float bestCost = current;
+        float bestPriority = current;
         for (int i = 1; i < Offsets.Length; i++)
         {
             float yaw = plannedYaw + Offsets[i];
@@ -56,8 +56,8 @@ internal sealed class EventOrbitPlanner
             // Larger swings pay up to 0.35; a candidate must also beat current clearance by 0.2 so
             // the camera never moves for a small gain.
             float priority = clearance - Mathf.Abs(Offsets[i]) / 180f * 0.35f;
-            if (clearance < current + 0.2f || priority <= bestCost) continue;
-            bestCost = priority;
+            if (clearance < current + 0.2f || priority <= bestPriority) continue;
+            bestPriority = priority;
             best = yaw;
         }
         if (best != plannedYaw) blockedSince = -1f;
