@@ -320,9 +320,9 @@ namespace AutoCameraSpectator
             // kept within 16 to 26.
             overlayStyle.fontSize = Mathf.Clamp(Mathf.RoundToInt(Screen.height * 0.024f), 16, 26);
             float remaining = overlayUntil - Time.unscaledTime;
-            // Despite the name, this fades the notice out over its last 0.3 seconds. For example,
-            // with 0.15 seconds left, alpha is 0.5.
-            float fadeIn = Mathf.Clamp01(Mathf.Min(1f, remaining / 0.3f));
+            // This fades the notice out over its last 0.3 seconds. For example, with 0.15 seconds
+            // left, alpha is 0.5.
+            float alpha = Mathf.Clamp01(Mathf.Min(1f, remaining / 0.3f));
             float width = Mathf.Min(Screen.width - 40f, 620f);
             // The panel is at most 620 pixels wide and keeps at least a 20-pixel margin on each
             // side of narrow screens.
@@ -331,9 +331,9 @@ namespace AutoCameraSpectator
             // GUI.color tints DrawTexture, so the white texture is drawn as a translucent black
             // panel. It is reset to white before the label so the text colour comes only from the
             // style.
-            GUI.color = new Color(0f, 0f, 0f, 0.58f * fadeIn);
+            GUI.color = new Color(0f, 0f, 0f, 0.58f * alpha);
             GUI.DrawTexture(panelRect, Texture2D.whiteTexture);
-            overlayStyle.normal.textColor = new Color(overlayColor.r, overlayColor.g, overlayColor.b, fadeIn);
+            overlayStyle.normal.textColor = new Color(overlayColor.r, overlayColor.g, overlayColor.b, alpha);
             GUI.color = Color.white;
             GUI.Label(panelRect, overlayMessage, overlayStyle);
             GUI.color = previousColor;
