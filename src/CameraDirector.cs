@@ -115,13 +115,13 @@ internal static class CameraDirector {
             // starts a fall-shot candidate.
             bool candidate = !data.isGrounded && !climbing && data.avarageVelocity.y < -8f;
             if (Fall.Update(candidate, Vector3.Distance(Rig.Position, liveHead), FallShotMaxDistance, unscaledDelta,
-                    out bool beginHold)) {
+                    out bool released)) {
                 Rig.BeginHold();
             }
-            // A hold starting from far away (for example zoom 5 gives 18 units) would frame
+            // A hold that ends far away (for example zoom 5 gives 18 units) would frame
             // nothing useful, so the rig snaps to the current camera pose and event state
             // restarts.
-            if (beginHold && Vector3.Distance(Rig.Position, liveHead) > zoom * 2f + 8f) {
+            if (released && Vector3.Distance(Rig.Position, liveHead) > zoom * 2f + 8f) {
                 Rig.Reset(cameraMovement.transform.position, Rig.Direction, Rig.FieldOfView);
                 ResetShotState();
                 wasEvent = false;
