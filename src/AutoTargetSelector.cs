@@ -68,8 +68,7 @@ namespace AutoCameraSpectator
             SyncCurrentWatch(liveCurrentId, now);
 
             IReadOnlyList<PlayerSnapshot> players = SpectatorTelemetry.Players;
-            var candidates = Candidates;
-            candidates.Clear();
+            Candidates.Clear();
 
             TargetCandidate? current = null;
             TargetCandidate? best = null;
@@ -81,7 +80,7 @@ namespace AutoCameraSpectator
                 if (!player.IsSelectable || !SpectatorTelemetry.IsSelectableNow(player.Character)) continue;
 
                 TargetCandidate candidate = CreateCandidate(player, currentTargetId, now);
-                candidates.Add(candidate);
+                Candidates.Add(candidate);
 
                 if (candidate.Player.StableId == currentTargetId) current = candidate;
                 if (best == null || candidate.Score > best.Value.Score) best = candidate;
@@ -99,7 +98,7 @@ namespace AutoCameraSpectator
             // In an emergency the most urgent candidate replaces the best-scoring one, even if it
             // scores lower.
             if (urgentBest != null && SelectionPolicy.IsEmergency(urgentBest.Value.Breakdown.Urgency, current?.Breakdown.Urgency ?? 0f)) best = urgentBest;
-            if (best != null && ShouldSwitch(current, best.Value, now)) SwitchTo(best.Value, current, candidates, now);
+            if (best != null && ShouldSwitch(current, best.Value, now)) SwitchTo(best.Value, current, Candidates, now);
 
             // Pruning runs after scoring, so candidates seen in this pass always have a fresh
             // LastSeenTime.
