@@ -296,7 +296,7 @@ internal static class EventFramer
         if (!members[primaryIndex].TryGetPoint(out var primary)) return false;
         // Held groups get a 0.8 scale on the score thresholds and a range divided by 0.8, so
         // NearbyPlayerRange 10 becomes 12.5.
-        var ratio = held ? 0.8f : 1f;
+        var ratio = held ? EventGroupPolicy.HeldRatio : 1f;
         for (var index = 0; index < members.Count; index++)
             if (!members[index].IsAnchor && index != primaryIndex &&
                 (!EventGroupPolicy.Supports(members[index].Score, members[primaryIndex].Score,
@@ -418,7 +418,7 @@ internal static class EventFramer
 
 internal static class EventGroupPolicy
 {
-    private const float HeldRatio = 0.8f;
+    internal const float HeldRatio = 0.8f;
     private const float SupportCap = 24f;
     private const float RetreatPenalty = 18f;
 
